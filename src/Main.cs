@@ -7,6 +7,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
+[assembly: MelonInfo(typeof(SandevistanAfterimage.Main), "Sandevistan Afterimage", "1.0.32-experimental", null)]
+
 namespace SandevistanAfterimage
 {
     public class Main : MelonMod
