@@ -21,14 +21,20 @@ namespace SandevistanAfterimage.Tests
 
         public TestGame(string settings = null, params string[] songs)
         {
-            Folder = Path.Combine(Path.GetTempPath(), "sandevistan-" + Guid.NewGuid().ToString("N"));
-            string music = Path.Combine(Folder, "UserData", "SandevistanAfterimage", "Music");
-            Directory.CreateDirectory(music);
-            if (settings != null) File.WriteAllText(SettingsFile, "[SandevistanAfterimage]\n" + settings + "\n");
-            foreach (string song in songs) File.Copy(Path.Combine(AppContext.BaseDirectory, "data", song), Path.Combine(music, song));
+            Folder = MakeGameFolder(settings, songs);
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(log);
             Host.Start(GameHost.DefaultMods);
+        }
+
+        public static string MakeGameFolder(string settings, string[] songs)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "sandevistan-" + Guid.NewGuid().ToString("N"));
+            string music = Path.Combine(folder, "UserData", "SandevistanAfterimage", "Music");
+            Directory.CreateDirectory(music);
+            if (settings != null) File.WriteAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg"), "[SandevistanAfterimage]\n" + settings + "\n");
+            foreach (string song in songs) File.Copy(Path.Combine(AppContext.BaseDirectory, "data", song), Path.Combine(music, song));
+            return folder;
         }
 
         public GameHost Host { get; } = new GameHost();
@@ -76,6 +82,19 @@ namespace SandevistanAfterimage.Tests
         public static int Count(string text, string part)
         {
             return text.Split(part).Length - 1;
+        }
+
+        public static void AssertNear(Vector3 expected, Vector3 actual)
+        {
+            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, "expected " + expected.ToString("F4") + ", got " + actual.ToString("F4"));
+        }
+
+        // Compares red, green and blue.
+        public static void AssertColor(Color expected, Color actual)
+        {
+            Assert.Equal(expected.r, actual.r, 3);
+            Assert.Equal(expected.g, actual.g, 3);
+            Assert.Equal(expected.b, actual.b, 3);
         }
 
         public void Stop()
