@@ -100,7 +100,7 @@ namespace SandevistanAfterimage.Tests
                 Assert.Equal(0, PartCount());
                 Assert.DoesNotContain(Object.FindAll<Texture2D>(), t => t.name == "SandevistanAfterimageTex");
 
-                game.Host.Avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true)[1].enabled = false;
+                game.AvatarRenderers()[1].enabled = false;
                 game.Step();
                 Assert.Equal(1, PartCount());
             }

@@ -28,11 +28,6 @@ namespace SandevistanAfterimage.Tests
             return TestGame.Materials("SandevistanGhost").Select(m => m.GetColor("_BaseColor")).ToList();
         }
 
-        private static Material AvatarMaterial(TestGame game, int part)
-        {
-            return game.Host.Avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true)[part].sharedMaterial;
-        }
-
         [Fact]
         public void Palettes_FirstGhostTakesThePaletteColourAndGlows()
         {
@@ -93,7 +88,7 @@ namespace SandevistanAfterimage.Tests
                 List<GameObject> rims = TestGame.Alive("SandevistanAfterimageRim");
                 Assert.Equal(2, rims.Count);
 
-                Mesh body = game.Host.Avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh;
+                Mesh body = game.AvatarRenderers()[0].sharedMesh;
                 Vector3[] vertices = body.vertices;
                 Vector3[] normals = body.normals;
                 Vector3[] shell = rims[0].GetComponent<MeshFilter>().sharedMesh.vertices;
@@ -111,7 +106,7 @@ namespace SandevistanAfterimage.Tests
         {
             using (TestGame game = new TestGame())
             {
-                Material avatarBody = AvatarMaterial(game, 0);
+                Material avatarBody = game.AvatarRenderers()[0].sharedMaterial;
                 Texture2D original = (Texture2D)avatarBody.GetTexture("_BaseMap");
                 game.EnterSlowMotion();
                 game.Step();
@@ -141,7 +136,7 @@ namespace SandevistanAfterimage.Tests
         {
             using (TestGame game = new TestGame("ShadowLiftV1 = 0.0"))
             {
-                Material visor = AvatarMaterial(game, 1);
+                Material visor = game.AvatarRenderers()[1].sharedMaterial;
                 game.EnterSlowMotion();
                 game.Step();
 

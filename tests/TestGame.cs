@@ -68,6 +68,12 @@ namespace SandevistanAfterimage.Tests
             Run("move 1 0", "frames 1");
         }
 
+        // The avatar's skinned renderers: 0 is the body, 1 the visor.
+        public SkinnedMeshRenderer[] AvatarRenderers()
+        {
+            return Host.Avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+        }
+
         public static List<GameObject> Alive(string name)
         {
             return UnityEngine.Object.FindAll<GameObject>().FindAll(g => g.name == name);

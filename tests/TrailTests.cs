@@ -94,7 +94,7 @@ namespace SandevistanAfterimage.Tests
         {
             using (TestGame game = new TestGame())
             {
-                SkinnedMeshRenderer[] renderers = game.Host.Avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                SkinnedMeshRenderer[] renderers = game.AvatarRenderers();
                 renderers[1].enabled = false;
                 game.EnterSlowMotion();
                 game.Step();
