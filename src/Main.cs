@@ -594,10 +594,10 @@ namespace SandevistanAfterimage
                 {
                     mesh = new Mesh();
                     mesh.name = "SandevistanAfterimageMesh";
-                    // BakeMesh with the second argument true uses the renderer's scale. Combined
-                    // with the copied lossyScale in SpawnGhostPart, the frozen pose lines up with
-                    // the live body.
-                    source.BakeMesh(mesh, true);
+                    // BakeMesh with the second argument false leaves the renderer's scale out of
+                    // the vertices. The copied lossyScale in SpawnGhostPart adds it back once, so
+                    // the frozen pose lines up with the live body.
+                    source.BakeMesh(mesh, false);
 
                     // At least one material slot is always produced, even for a mesh that reports
                     // no submeshes.
@@ -1256,6 +1256,9 @@ namespace SandevistanAfterimage
                 if (tintOverlays[i].camera == null || tintOverlays[i].quad == null)
                 {
                     if (tintOverlays[i].quad != null) UnityEngine.Object.Destroy(tintOverlays[i].quad);
+                    if (tintOverlays[i].material != null) UnityEngine.Object.Destroy(tintOverlays[i].material);
+                    if (tintOverlays[i].edgeMaterial != null) UnityEngine.Object.Destroy(tintOverlays[i].edgeMaterial);
+                    if (tintOverlays[i].spineMaterial != null) UnityEngine.Object.Destroy(tintOverlays[i].spineMaterial);
                     tintOverlays.RemoveAt(i);
                 }
             }
@@ -1961,7 +1964,7 @@ namespace SandevistanAfterimage
                 {
                     // The previous clip is destroyed only when it is not the one currently
                     // assigned to the source. The playing clip is swapped in UpdateMusic once it
-                    // has faded out.
+                    // has faded out, and destroyed there.
                     if (musicSource == null || musicSource.clip != musicClip) UnityEngine.Object.Destroy(musicClip);
                 }
                 // The flag protects the clip from the game's unused-asset unloads between
@@ -2100,7 +2103,11 @@ namespace SandevistanAfterimage
                 float wantFade = (timeHack && clipReady && (!clipChanged || musicFade <= 0.001f)) ? 1f : 0f;
                 if (wantFade > 0f && !source.isPlaying)
                 {
-                    if (clipChanged) source.clip = musicClip;
+                    if (clipChanged)
+                    {
+                        if (source.clip != null) UnityEngine.Object.Destroy(source.clip);
+                        source.clip = musicClip;
+                    }
                     source.time = 0f;
                     source.Play();
                     MelonLogger.Msg("Music playing: " + System.IO.Path.GetFileName(musicPaths[musicClipTrack]));

@@ -13,10 +13,10 @@ namespace SandevistanAfterimage.Tests
         [Fact]
         public void Music_ChosenTrackPlaysInSlowMotionFadingInAndOut()
         {
-            using (TestGame game = new TestGame(null, "01 - Test Tone.mp3"))
+            using (TestGame game = new TestGame(null, "01 - Test Tone.mp3", "02 - Second Tone.mp3"))
             {
                 Page songs = BoneLib.BoneMenu.Page.Root.Elements.OfType<Page>().Single().Elements.OfType<Page>().Last().Elements.OfType<Page>().Single();
-                Assert.Equal(new[] { "Off", "Random", "Test Tone" }, songs.Elements.Select(e => e.ElementName));
+                Assert.Equal(new[] { "Off", "Random", "Test Tone", "Second Tone" }, songs.Elements.Select(e => e.ElementName));
 
                 game.Run("menu Music/Songs/Test Tone", "menu Music/Volume 0.8", "time 0.5", "frames 15");
                 // The file holds 1.1 s of sound (the encoder pads the 1 s tone).
@@ -33,6 +33,12 @@ namespace SandevistanAfterimage.Tests
                 Assert.True(source.isPlaying);
                 game.Run("frames 31");
                 Assert.False(source.isPlaying);
+
+                // Another track loads while the first is still on the source; the swap frees it.
+                AudioClip first = source.clip;
+                game.Run("menu Music/Songs/Second Tone", "time 0.5", "frames 2");
+                Assert.Equal("02 - Second Tone", source.clip.name);
+                Assert.True(first == null);
             }
         }
 

@@ -31,6 +31,22 @@ namespace SandevistanAfterimage.Tests
         }
 
         [Fact]
+        public void Trail_GhostOfAScaledAvatarHasTheBodysSize()
+        {
+            using (TestGame game = new TestGame())
+            {
+                game.Host.Avatar.transform.localScale = new Vector3(2f, 2f, 2f);
+                game.EnterSlowMotion();
+                game.Step();
+
+                // The 20 cm body box is 40 cm wide at scale 2, live and in its ghost.
+                GameObject part = Parts()[0];
+                float halfWidth = part.GetComponent<MeshFilter>().sharedMesh.vertices.Max(v => v.x) * part.transform.localScale.x;
+                Assert.Equal(0.2f, halfWidth, 3);
+            }
+        }
+
+        [Fact]
         public void Trail_NoGhostAtTheThresholdForAShortStepOrWithinTheSpawnInterval()
         {
             using (TestGame game = new TestGame("SpawnIntervalV2 = 1.0"))

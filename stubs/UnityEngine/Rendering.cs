@@ -148,10 +148,16 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
 
-        // There are no bones here, so the posed mesh is the shared mesh as it stands.
+        // There are no bones here, so the posed mesh is the shared mesh as it stands; with
+        // useScale the renderer's world scale is baked into the vertices.
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             mesh.CopyFrom(sharedMesh);
+            if (!useScale) return;
+            Vector3 scale = transform.lossyScale;
+            Vector3[] vertices = mesh.vertices;
+            for (int i = 0; i < vertices.Length; i++) vertices[i] = new Vector3(vertices[i].x * scale.x, vertices[i].y * scale.y, vertices[i].z * scale.z);
+            mesh.vertices = vertices;
         }
     }
 
