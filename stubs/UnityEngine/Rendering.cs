@@ -156,7 +156,7 @@ namespace UnityEngine
             if (!useScale) return;
             Vector3 scale = transform.lossyScale;
             Vector3[] vertices = mesh.vertices;
-            for (int i = 0; i < vertices.Length; i++) vertices[i] = new Vector3(vertices[i].x * scale.x, vertices[i].y * scale.y, vertices[i].z * scale.z);
+            for (int i = 0; i < vertices.Length; i++) vertices[i] = Transform.Scale(scale, vertices[i]);
             mesh.vertices = vertices;
         }
     }
