@@ -565,7 +565,7 @@ namespace SandevistanAfterimage
                 miniScale = UnityEngine.Random.Range(0.18f, 0.32f);
                 miniYaw = UnityEngine.Random.Range(0f, 360f);
                 float angle = UnityEngine.Random.Range(0f, (float)(Math.PI * 2.0));
-                float radius = UnityEngine.Random.Range(SpineDuration, 6f);
+                float radius = UnityEngine.Random.Range(1.5f, 6f);
                 drift = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
                 lifetime = UnityEngine.Random.Range(0.9f, 1.7f);
             }
@@ -1534,7 +1534,7 @@ namespace SandevistanAfterimage
                     float dx = xx - x;
                     // Each dot is a Gaussian falloff clipped to 2.2 radii. Taking the maximum
                     // instead of the sum keeps crossing lines from burning out.
-                    float v = val * Mathf.Exp(-(dx * dx + dy * dy) * inv * SpineDuration);
+                    float v = val * Mathf.Exp(-(dx * dx + dy * dy) * inv * 1.5f);
                     int i = yy * SpineW + xx;
                     if (v > b[i]) b[i] = v;
                 }
