@@ -308,15 +308,11 @@ namespace SandevistanAfterimage
                     // Name" becomes "Name". An empty result falls back to the file name.
                     string label = System.Text.RegularExpressions.Regex
                         .Replace(System.IO.Path.GetFileNameWithoutExtension(path), @"^\d+[\s_.\-]+", "")
-                        .Replace('_', ' ').Replace(" - ", " - ").Trim();
+                        .Replace('_', ' ').Trim();
                     if (label.Length == 0) label = fileName;
-                    // The name and label are copied into locals inside the loop, so each menu
-                    // button captures its own values.
-                    string capturedName = fileName;
-                    string capturedLabel = label;
                     songsPage.CreateFunction(label, Color.white, delegate
                     {
-                        SelectSong(capturedName, capturedLabel);
+                        SelectSong(fileName, label);
                     });
                 }
                 AddFloat(musicPage, "Volume", musicVolumePref, 0.05f, 0f, 1f);
@@ -564,7 +560,7 @@ namespace SandevistanAfterimage
             {
                 miniScale = UnityEngine.Random.Range(0.18f, 0.32f);
                 miniYaw = UnityEngine.Random.Range(0f, 360f);
-                float angle = UnityEngine.Random.Range(0f, (float)(Math.PI * 2.0));
+                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 float radius = UnityEngine.Random.Range(1.5f, 6f);
                 drift = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
                 lifetime = UnityEngine.Random.Range(0.9f, 1.7f);
@@ -1491,7 +1487,7 @@ namespace SandevistanAfterimage
                 tex.name = "SandevistanEdgeBlurTex";
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.filterMode = FilterMode.Bilinear;
-                Il2CppStructArray<Color32> pixels = new Il2CppStructArray<Color32>((long)(size * size));
+                Il2CppStructArray<Color32> pixels = new Il2CppStructArray<Color32>(size * size);
                 for (int y = 0; y < size; y++)
                 {
                     for (int x = 0; x < size; x++)
