@@ -41,7 +41,7 @@ namespace SandevistanAfterimage
 
         private readonly List<GhostSnapshot> snapshots = new List<GhostSnapshot>();
         private SkinnedMeshRenderer[] avatarRenderers = new SkinnedMeshRenderer[0];
-        private int nextRainbowColorIndex;
+        private int nextColorIndex;
         private GameObject avatarObject;
         private Vector3 lastSpawnPosition;
         private Vector3 lastMovementDirection = Vector3.forward;
@@ -52,7 +52,7 @@ namespace SandevistanAfterimage
         private bool announcedAvatar;
         private Material ghostMaterialTemplate;
         private bool blendControllable;
-        private bool loggedNoTexture;
+        private bool loggedNoTintProperty;
         private readonly Dictionary<int, Texture> liftedTextureCache = new Dictionary<int, Texture>();
         private readonly List<Texture2D> ownedTextures = new List<Texture2D>();
         private readonly List<TintOverlay> tintOverlays = new List<TintOverlay>();
@@ -119,20 +119,20 @@ namespace SandevistanAfterimage
             public readonly Dictionary<int, Material> bodyByKey = new Dictionary<int, Material>();
             public readonly List<GhostPart> parts = new List<GhostPart>();
             public Material shellMaterial;
-            public Color cyberpsychoColor;
+            public Color paletteColor;
             public PaletteMode palette;
             public bool mini;
             public float flicker = 1f;
             public int dissolveState = -1;
             public float glitchNext;
             public float nextEvent;
-            public GhostSnapshot(float createdTime, float life, Vector3 originPosition, Material shell, Color cyberColor, PaletteMode paletteMode)
+            public GhostSnapshot(float createdTime, float life, Vector3 originPosition, Material shell, Color paletteColorValue, PaletteMode paletteMode)
             {
                 created = createdTime;
                 lifetime = life;
                 origin = originPosition;
                 shellMaterial = shell;
-                cyberpsychoColor = cyberColor;
+                paletteColor = paletteColorValue;
                 palette = paletteMode;
             }
         }
@@ -508,7 +508,7 @@ namespace SandevistanAfterimage
                 lastSpawnPosition = avatarObject.transform.position;
                 ClearSnapshots();
                 ClearLookCaches();
-                nextRainbowColorIndex = 0;
+                nextColorIndex = 0;
                 announcedAvatar = true;
                 MelonLogger.Msg("Avatar: " + avatarObject.name + "  renderers=" + avatarRenderers.Length +
                                 "  rootLossyScale=" + avatarObject.transform.lossyScale.ToString("F3"));
@@ -535,8 +535,8 @@ namespace SandevistanAfterimage
             float rimWidth = Mathf.Clamp(rimWidthPref.Value, 0.001f, 0.08f);
             // The color index keeps counting across snapshots and resets only when the avatar
             // changes. This lets the palettes walk smoothly along the trail.
-            int colorIndex = nextRainbowColorIndex++;
-            Color cyberpsychoColor = GetCyberpsychoColor(colorIndex);
+            int colorIndex = nextColorIndex++;
+            Color paletteColor = GetCyberpsychoColor(colorIndex);
             PaletteMode afterimagePalette = palettePref.Value == 0
                 ? PaletteMode.DavidCyanGreen
                 : palettePref.Value == 2
@@ -544,7 +544,7 @@ namespace SandevistanAfterimage
                     : PaletteMode.Cyberpsycho;
             if (afterimagePalette == PaletteMode.Blackwall)
             {
-                cyberpsychoColor = GetBlackwallColor(colorIndex);
+                paletteColor = GetBlackwallColor(colorIndex);
             }
             float lifetime = Mathf.Clamp(fadeDurationPref.Value, 0.5f, 5.0f);
             float miniScale = 1f;
@@ -567,7 +567,7 @@ namespace SandevistanAfterimage
             }
             Quaternion yawRot = Quaternion.AngleAxis(miniYaw, Vector3.up);
             GhostSnapshot snapshot = new GhostSnapshot(Time.realtimeSinceStartup, lifetime,
-                avatarObject.transform.position, shellTemplate, cyberpsychoColor, afterimagePalette);
+                avatarObject.transform.position, shellTemplate, paletteColor, afterimagePalette);
             snapshot.mini = mini;
             snapshot.nextEvent = Time.realtimeSinceStartup + UnityEngine.Random.Range(0.2f, 0.9f);
             snapshot.glitchNext = Time.realtimeSinceStartup + UnityEngine.Random.Range(0.02f, 0.10f);
@@ -859,9 +859,9 @@ namespace SandevistanAfterimage
                                 " fade=" + (alphaCapable ? "alpha" : "none"));
             // This warning is logged once per look-cache reset, not once per material, because a
             // snapshot can clone many materials every few frames.
-            if (body.colorProps.Count == 0 && !body.hasEmission && !loggedNoTexture)
+            if (body.colorProps.Count == 0 && !body.hasEmission && !loggedNoTintProperty)
             {
-                loggedNoTexture = true;
+                loggedNoTintProperty = true;
                 MelonLogger.Warning("An avatar material has no color or emission property, so it can't be tinted. Send Latest.log.");
             }
             return body;
@@ -1105,15 +1105,13 @@ namespace SandevistanAfterimage
             }
             else if (snapshot.palette == PaletteMode.Blackwall)
             {
-                Color cc = snapshot.cyberpsychoColor;
-                bodyColor = cc;
-                rimColor = Color.Lerp(Color.black, cc, 0.88f);
+                bodyColor = snapshot.paletteColor;
+                rimColor = Color.Lerp(Color.black, bodyColor, 0.88f);
             }
             else
             {
-                Color cc = snapshot.cyberpsychoColor;
-                bodyColor = cc;
-                rimColor = Color.Lerp(Color.white, cc, 0.78f);
+                bodyColor = snapshot.paletteColor;
+                rimColor = Color.Lerp(Color.white, bodyColor, 0.78f);
             }
 
             float tint = Mathf.Clamp01(textureTintPref.Value);
@@ -1225,7 +1223,7 @@ namespace SandevistanAfterimage
 
         private void ClearLookCaches()
         {
-            loggedNoTexture = false;
+            loggedNoTintProperty = false;
             liftedTextureCache.Clear();
             for (int i = 0; i < ownedTextures.Count; i++)
             {
