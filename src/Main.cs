@@ -1594,7 +1594,7 @@ namespace SandevistanAfterimage
             try
             {
                 bool pulse = index >= SpineGlitchFrames;
-                int pi = pulse ? index - SpineGlitchFrames : 0;
+                int pulseIndex = pulse ? index - SpineGlitchFrames : 0;
                 float sweep = pulse ? 2f : Mathf.Lerp(0.02f, 1.08f, index / (float)(SpineGlitchFrames - 1));
 
                 float[] raw = new float[SpineW * SpineH];
@@ -1616,7 +1616,7 @@ namespace SandevistanAfterimage
                     SpineLine(raw, 0.5f, 0.10f, 0.5f + side * 0.30f, 0.17f, 1.8f, 0.85f, sweep);
                     for (int r = 0; r < 10; r++)
                     {
-                        float y0R = 0.16f + r * 0.062f;
+                        float ribY = 0.16f + r * 0.062f;
                         float arc = 0.30f + 0.10f * Mathf.Sin(Mathf.PI * (r + 1) / 11f);
                         List<Vector2> rib = new List<Vector2>();
                         for (int k = 0; k <= 22; k++)
@@ -1624,7 +1624,7 @@ namespace SandevistanAfterimage
                             float k2 = k / 22f;
                             rib.Add(new Vector2(
                                 0.5f + side * (0.03f + arc * Mathf.Sin(k2 * 1.45f)),
-                                y0R + 0.20f * k2 * k2 + 0.02f * Mathf.Sin(k2 * 3f)));
+                                ribY + 0.20f * k2 * k2 + 0.02f * Mathf.Sin(k2 * 3f)));
                         }
                         SpinePoly(raw, rib, 1.2f, 0.85f, sweep);
                     }
@@ -1686,17 +1686,17 @@ namespace SandevistanAfterimage
                     int[] xShift = new int[SpineH];
                     // The glitch bands are seeded per pulse frame, so each frame is repeatable but
                     // differs from its neighbors.
-                    System.Random grand = new System.Random(100 + pi * 17);
+                    System.Random glitchRandom = new System.Random(100 + pulseIndex * 17);
                     for (int b = 0; b < 3; b++)
                     {
-                        int start = grand.Next(SpineH - 40);
-                        int len = 10 + grand.Next(30);
-                        int dir = (grand.Next(2) == 0 ? -1 : 1) * (8 + grand.Next(30));
+                        int start = glitchRandom.Next(SpineH - 40);
+                        int len = 10 + glitchRandom.Next(30);
+                        int dir = (glitchRandom.Next(2) == 0 ? -1 : 1) * (8 + glitchRandom.Next(30));
                         for (int yy = start; yy < start + len && yy < SpineH; yy++)
                             xShift[yy] = dir;
                     }
                     // The channel split grows by 2 px with each pulse frame.
-                    int sep = 5 + pi * 2;
+                    int sep = 5 + pulseIndex * 2;
 
                     for (int yy = 0; yy < SpineH; yy++)
                     {
@@ -1706,22 +1706,22 @@ namespace SandevistanAfterimage
                             float r2 = sval[yy * SpineW + Mathf.Clamp(sx - sep, 0, SpineW - 1)];
                             float g2 = sval[yy * SpineW + Mathf.Clamp(sx, 0, SpineW - 1)];
                             float b2 = sval[yy * SpineW + Mathf.Clamp(sx + sep, 0, SpineW - 1)];
-                            float Rr = r2 + g2 * 0.15f;
-                            float Gg = g2 * 0.28f + Mathf.Min(r2, b2) * 0.7f;
-                            float Bb = b2 * 0.85f;
+                            float red = r2 + g2 * 0.15f;
+                            float green = g2 * 0.28f + Mathf.Min(r2, b2) * 0.7f;
+                            float blue = b2 * 0.85f;
                             // Pixels near the vertical center line are dimmed to 25 %, with a
                             // smooth rise over 9 % of the width.
                             float edgeMask = Mathf.Clamp01((Mathf.Abs((xx + 0.5f) / SpineW - 0.5f) - 0.03f) / 0.09f);
                             float em = 0.25f + 0.75f * (edgeMask * edgeMask * (3f - 2f * edgeMask));
-                            Rr *= em; Gg *= em; Bb *= em;
-                            float mx = Mathf.Clamp01(Mathf.Max(Rr, Mathf.Max(Gg, Bb)) * 1.1f);
+                            red *= em; green *= em; blue *= em;
+                            float mx = Mathf.Clamp01(Mathf.Max(red, Mathf.Max(green, blue)) * 1.1f);
                             // Color is normalized by its brightest channel, which also becomes the
                             // alpha. Dark areas therefore turn transparent instead of black.
                             float inv = mx > 0.001f ? 1f / mx : 0f;
                             pixels[yy * SpineW + xx] = new Color32(
-                                (byte)(Mathf.Clamp01(Rr * inv) * 255f),
-                                (byte)(Mathf.Clamp01(Gg * inv) * 255f),
-                                (byte)(Mathf.Clamp01(Bb * inv) * 255f),
+                                (byte)(Mathf.Clamp01(red * inv) * 255f),
+                                (byte)(Mathf.Clamp01(green * inv) * 255f),
+                                (byte)(Mathf.Clamp01(blue * inv) * 255f),
                                 (byte)(mx * 255f));
                         }
                     }
@@ -1817,8 +1817,8 @@ namespace SandevistanAfterimage
                             int i11 = frameOffset + (y1 * GifW + x1) * 3;
                             byte r = (byte)((gifRaw[i00] * (1f - fx) + gifRaw[i10] * fx) * (1f - fy) + (gifRaw[i01] * (1f - fx) + gifRaw[i11] * fx) * fy);
                             byte g = (byte)((gifRaw[i00 + 1] * (1f - fx) + gifRaw[i10 + 1] * fx) * (1f - fy) + (gifRaw[i01 + 1] * (1f - fx) + gifRaw[i11 + 1] * fx) * fy);
-                            byte bb = (byte)((gifRaw[i00 + 2] * (1f - fx) + gifRaw[i10 + 2] * fx) * (1f - fy) + (gifRaw[i01 + 2] * (1f - fx) + gifRaw[i11 + 2] * fx) * fy);
-                            pixels[cy * CanvasW + cx] = new Color32(r, g, bb, 255);
+                            byte b = (byte)((gifRaw[i00 + 2] * (1f - fx) + gifRaw[i10 + 2] * fx) * (1f - fy) + (gifRaw[i01 + 2] * (1f - fx) + gifRaw[i11 + 2] * fx) * fy);
+                            pixels[cy * CanvasW + cx] = new Color32(r, g, b, 255);
                         }
                     }
 
