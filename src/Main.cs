@@ -1859,8 +1859,8 @@ namespace SandevistanAfterimage
         private float musicFade;
         private bool musicWasSlow;
         private bool musicEmptyLogged;
-        private System.Reflection.MethodInfo aiLoadMethod;
-        private bool aiSearched;
+        private System.Reflection.MethodInfo audioImportLoadMethod;
+        private bool audioImportSearched;
 
         private void RefreshMusicFiles()
         {
@@ -1873,13 +1873,13 @@ namespace SandevistanAfterimage
             // The search roots are the mod's user folder and its subfolders, a Music folder in
             // UserData and in the game root, and two folders under Mods. A root that does not
             // exist or cannot be read is skipped.
-            string parent = System.IO.Path.GetDirectoryName(musicDir); // .../SandevistanAfterimage
-            string grand = System.IO.Path.GetDirectoryName(parent);    // .../UserData
-            string greatGrand = System.IO.Path.GetDirectoryName(grand); // .../ (game root)
+            string modUserDir = System.IO.Path.GetDirectoryName(musicDir);
+            string userDataDir = System.IO.Path.GetDirectoryName(modUserDir);
+            string gameRootDir = System.IO.Path.GetDirectoryName(userDataDir);
             string[] roots = new string[] {
-                System.IO.Path.GetDirectoryName(musicDir),
-                System.IO.Path.Combine(grand, "Music"),
-                System.IO.Path.Combine(greatGrand, "Music"),
+                modUserDir,
+                System.IO.Path.Combine(userDataDir, "Music"),
+                System.IO.Path.Combine(gameRootDir, "Music"),
                 modsDir == null ? null : System.IO.Path.Combine(modsDir, "SandevistanAfterimage"),
                 modsDir == null ? null : System.IO.Path.Combine(modsDir, "Music")
             };
@@ -1980,19 +1980,19 @@ namespace SandevistanAfterimage
         // reflection so nothing has to be referenced or versioned here.
         private AudioClip LoadClipViaAudioImportLib(string path)
         {
-            if (!aiSearched)
+            if (!audioImportSearched)
             {
-                aiSearched = true;
+                audioImportSearched = true;
                 System.Reflection.Assembly[] asms = AppDomain.CurrentDomain.GetAssemblies();
                 // The search runs only once per session. A missing library is logged once, and
                 // music then stays off.
-                for (int a = 0; a < asms.Length && aiLoadMethod == null; a++)
+                for (int a = 0; a < asms.Length && audioImportLoadMethod == null; a++)
                 {
                     if (asms[a].GetName().Name != "AudioImportLib") continue;
                     Type[] types;
                     try { types = asms[a].GetTypes(); }
                     catch (System.Reflection.ReflectionTypeLoadException rex) { types = rex.Types; }
-                    for (int i = 0; i < types.Length && aiLoadMethod == null; i++)
+                    for (int i = 0; i < types.Length && audioImportLoadMethod == null; i++)
                     {
                         Type type = types[i];
                         if (type == null) continue;
@@ -2004,7 +2004,7 @@ namespace SandevistanAfterimage
                             System.Reflection.ParameterInfo[] ps = methods[m].GetParameters();
                             if (ps.Length >= 1 && ps[0].ParameterType == typeof(string))
                             {
-                                aiLoadMethod = methods[m];
+                                audioImportLoadMethod = methods[m];
                                 MelonLogger.Msg("AudioImportLib found: " + type.FullName + "." + methods[m].Name +
                                                 "(" + ps.Length + " params)");
                                 break;
@@ -2012,12 +2012,12 @@ namespace SandevistanAfterimage
                         }
                     }
                 }
-                if (aiLoadMethod == null)
+                if (audioImportLoadMethod == null)
                     MelonLogger.Warning("AudioImportLib was not found or has no LoadAudioClip method - music needs the AudioImportLib mod in your Mods folder.");
             }
-            if (aiLoadMethod == null) return null;
+            if (audioImportLoadMethod == null) return null;
 
-            System.Reflection.ParameterInfo[] parameters = aiLoadMethod.GetParameters();
+            System.Reflection.ParameterInfo[] parameters = audioImportLoadMethod.GetParameters();
             object[] args = new object[parameters.Length];
             args[0] = path;
             // Only the path is supplied. Extra bool parameters are set to false, others to their
@@ -2028,7 +2028,7 @@ namespace SandevistanAfterimage
                 else if (parameters[i].HasDefaultValue) args[i] = parameters[i].DefaultValue;
                 else args[i] = null;
             }
-            object result = aiLoadMethod.Invoke(null, args);
+            object result = audioImportLoadMethod.Invoke(null, args);
             AudioClip clip = result as AudioClip;
             if (clip == null && result != null)
                 MelonLogger.Warning("AudioImportLib returned " + result.GetType().FullName + ", expected AudioClip.");
@@ -2039,18 +2039,18 @@ namespace SandevistanAfterimage
         {
             try
             {
-                string songs = songFilePref.Value ?? "";
+                string songChoice = songFilePref.Value ?? "";
                 int wantedTrack = 0;
-                if (enabledPref.Value && songs.Length > 0)
+                if (enabledPref.Value && songChoice.Length > 0)
                 {
-                    if (songs == "*random*")
+                    if (songChoice == "*random*")
                     {
                         // A random track is picked once and kept until playback stops. After that
                         // the next slow-motion period gets a new one.
                         if (randomNext == 0 || !musicPaths.ContainsKey(randomNext)) randomNext = PickRandomTrack();
                         wantedTrack = randomNext;
                     }
-                    else wantedTrack = IndexOfSong(songs);
+                    else wantedTrack = IndexOfSong(songChoice);
                 }
 
                 // A Unity object that has been destroyed compares equal to null. This detects the
@@ -2067,14 +2067,14 @@ namespace SandevistanAfterimage
                 if (wantedTrack > 0 && musicClipTrack != wantedTrack && musicFailedTrack != wantedTrack)
                     StartMusicLoad(wantedTrack);
 
-                bool timeHack = slowMoPref.Value && Time.timeScale > 0.001f &&
+                bool slowMotion = slowMoPref.Value && Time.timeScale > 0.001f &&
                                 Time.timeScale < Mathf.Clamp(thresholdPref.Value, 0.01f, 1f);
                 bool clipReady = musicClip != null && musicClipTrack == wantedTrack && wantedTrack > 0;
-                if (timeHack && !musicWasSlow)
-                    MelonLogger.Msg("Music: slow-mo started. song pref=" + songs + " track=" + wantedTrack +
+                if (slowMotion && !musicWasSlow)
+                    MelonLogger.Msg("Music: slow-mo started. song pref=" + songChoice + " track=" + wantedTrack +
                                     " clipReady=" + clipReady + " tracksFound=" + musicPaths.Count +
                                     " failedTrack=" + musicFailedTrack + " volume=" + musicVolumePref.Value.ToString("0.00"));
-                musicWasSlow = timeHack;
+                musicWasSlow = slowMotion;
 
                 if (musicSource == null)
                 {
@@ -2094,7 +2094,7 @@ namespace SandevistanAfterimage
                 bool clipChanged = source.clip != musicClip;
                 // A different clip starts only after the old one has faded to silence, so tracks
                 // never switch abruptly at full volume.
-                float wantFade = (timeHack && clipReady && (!clipChanged || musicFade <= 0.001f)) ? 1f : 0f;
+                float wantFade = (slowMotion && clipReady && (!clipChanged || musicFade <= 0.001f)) ? 1f : 0f;
                 if (wantFade > 0f && !source.isPlaying)
                 {
                     if (clipChanged)
@@ -2114,7 +2114,7 @@ namespace SandevistanAfterimage
                 if (wantFade <= 0f && musicFade <= 0.001f && source.isPlaying)
                 {
                     source.Stop();
-                    if (songs == "*random*") randomNext = PickRandomTrack();
+                    if (songChoice == "*random*") randomNext = PickRandomTrack();
                 }
             }
             catch (Exception ex)
